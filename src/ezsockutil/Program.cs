@@ -339,7 +339,7 @@ namespace ezsockutil
                             ms += ".0";
                             i++;
                         }
-                        cmds.AddLast(string.Format("add {0} {1} {2} metric 5", rs, ms, gateway));
+                        cmds.AddLast(string.Format("add {0} mask {1} {2} metric 5", rs.TrimStart('.'), ms.TrimStart('.'), gateway));
                         break;
                     }
                     short from = short.Parse(ps[i]);
@@ -347,13 +347,13 @@ namespace ezsockutil
                     for (short start = from; start <= to; start++)
                     {
                         string route = rs +"." +start;
-                        string mask = ms + ".0";
+                        string mask = ms + ".255";
                         for (int i2 = i + 1; i2 < 4; i2++)
                         {
                             route += ".0";
                             mask += ".0";
                         }
-                        cmds.AddLast(string.Format("add {0} {1} {2} metric 5", route, mask, gateway));
+                        cmds.AddLast(string.Format("add {0} mask {1} {2} metric 5", route.TrimStart('.'), mask.TrimStart('.'), gateway));
                     }
                     break;
                 }
