@@ -172,7 +172,7 @@ namespace ezsockutil
         private static void enableIgnoreDefaultRoute(string ifName, bool enable)
         {
             //netsh interface ip set interface 20 ignoredefaultroutes=enabled
-            string paramStr = string.Format("interface ip set interface {0} ignoredefaultroutes={1}", ifName, enable ? "enabled" : "disabled");
+            string paramStr = string.Format("interface ip set interface \"{0}\" ignoredefaultroutes={1}", ifName, enable ? "enabled" : "disabled");
             exeAndWaitEnd("netsh", paramStr);
         }
 

@@ -51,6 +51,7 @@ public class ProgramTests : IDisposable
     [Fact]
     public void GlobalRunsTheHookOnTheTapUntilStopEndsItThenRollsBack()
     {
+        File.WriteAllText(Repository, File.ReadAllText(Repository).Replace("NetConnectionID=Ethernet\t", "NetConnectionID=Local Area Connection\t"));
         using var global = Start("global", "203.0.113.7");
         var output = new StringBuilder();
         global.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
@@ -61,7 +62,7 @@ public class ProgramTests : IDisposable
             Thread.Sleep(100);
         }
         Assert.Contains("\tIPAddress={192.168.189.1}\tIPSubnet={255.255.255.0}", Instance("ServiceName=tap0901"));
-        Assert.Contains("netsh interface ip set interface Ethernet ignoredefaultroutes=enabled", Output());
+        Assert.Contains("netsh interface ip set interface \"Local Area Connection\" ignoredefaultroutes=enabled", Output());
         Assert.Contains("route add 203.0.113.7 192.0.2.1 metric 5 if 12", Output());
         Assert.Contains("route add 0.0.0.0 mask 0.0.0.0 192.168.189.2 metric 6 if 21", Output());
         Assert.Contains("ezsockhook.exe --tundev tap0901:Ethernet 2:192.168.189.1:192.168.189.0:255.255.255.0 ", Output());
@@ -71,7 +72,7 @@ public class ProgramTests : IDisposable
         Assert.True(global.WaitForExit(30000));
         global.WaitForExit();
         string afterHook = Output().Substring(Output().IndexOf("--tundev"));
-        Assert.Contains("netsh interface ip set interface Ethernet ignoredefaultroutes=disabled", afterHook);
+        Assert.Contains("netsh interface ip set interface \"Local Area Connection\" ignoredefaultroutes=disabled", afterHook);
         Assert.Contains("\tDNSServerSearchOrder={8.8.8.8,8.8.4.4}", Instance("ServiceName=e1dexpress"));
     }
 
