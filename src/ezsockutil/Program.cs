@@ -40,7 +40,7 @@ namespace ezsockutil
                 ManagementBaseObject inPar = objMO.GetMethodParameters("EnableStatic");
                 inPar["IPAddress"] = new string[] { ip };
                 inPar["SubnetMask"] = new string[] { mask };
-                ManagementBaseObject outPar = objMO.InvokeMethod("EnableStatic", inPar, null);
+                objMO.InvokeMethod("EnableStatic", inPar, null);
             }
             catch (Exception e)
             {
@@ -57,7 +57,7 @@ namespace ezsockutil
         {
             ManagementBaseObject inPar = mo.GetMethodParameters("SetDNSServerSearchOrder");
             inPar["DNSServerSearchOrder"] = dns;
-            ManagementBaseObject outPar = mo.InvokeMethod("SetDNSServerSearchOrder", inPar, null);
+            mo.InvokeMethod("SetDNSServerSearchOrder", inPar, null);
         }
 
         /// <summary>
@@ -202,8 +202,7 @@ namespace ezsockutil
 
         private static void ErrorDataHandler(object sender, DataReceivedEventArgs args)
         {
-            string s = args.Data;
-            Console.WriteLine(s);
+            Console.WriteLine(args.Data);
         }
 
         /// <summary>
