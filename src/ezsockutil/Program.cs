@@ -186,8 +186,8 @@ namespace ezsockutil
                 start.UseShellExecute = false;
                 start.RedirectStandardOutput = true;
                 start.RedirectStandardError = true;
-                proc.ErrorDataReceived += ErrorDataHandler;
-                proc.OutputDataReceived += ErrorDataHandler;
+                proc.ErrorDataReceived += DataReceivedHandler;
+                proc.OutputDataReceived += DataReceivedHandler;
                 proc.StartInfo = start;
                 proc.Start();
                 proc.BeginErrorReadLine();
@@ -200,7 +200,7 @@ namespace ezsockutil
             }
         }
 
-        private static void ErrorDataHandler(object sender, DataReceivedEventArgs args)
+        private static void DataReceivedHandler(object sender, DataReceivedEventArgs args)
         {
             Console.WriteLine(args.Data);
         }
