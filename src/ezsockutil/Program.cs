@@ -384,14 +384,14 @@ namespace ezsockutil
             }
             if ("stop".Equals(args[0]))
             {
-                killProcess("ezsockhook.exe");
+                killProcess(hookexe);
                 rollback();
                 disableIeProxy();
                 return;
             }
             if ("normal".Equals(args[0]))
             {
-                killProcess("ezsockhook.exe");
+                killProcess(hookexe);
                 rollback();
                 enableIeProxy();
                 setDns(masterConf, new string[] { "127.0.0.1" });
@@ -399,7 +399,7 @@ namespace ezsockutil
             }
             if ("global".Equals(args[0]))
             {
-                killProcess("ezsockhook.exe");
+                killProcess(hookexe);
                 rollback();
                 setDns(masterConf, new string[] { "127.0.0.1" });
                 setIP(tapConf, "192.168.189.1", "255.255.255.0");
